@@ -160,17 +160,16 @@ namespace SlimDX.Direct3D11
             float[] values = MemoryMarshal.Cast<byte, float>(bytes).ToArray();
             interpreter.SetVariable(output.Groups[1].Value, values);
 
+            // The statements are parsed once; the thread id has int components, so that it can index arrays.
             GroupCollection main = code.Main.Groups;
+            Parameter id = new Parameter(main[4].Value, new { x = 0, y = 0, z = 0 }.GetType());
+            Lambda[] statements = main[5].Value.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Select(statement => interpreter.Parse(statement, id)).ToArray();
             for (int k = 0; k < z * int.Parse(main[3].Value); ++k)
                 for (int j = 0; j < y * int.Parse(main[2].Value); ++j)
                     for (int i = 0; i < x * int.Parse(main[1].Value); ++i)
-                    {
-                        // The thread id has int components, so that it can index arrays.
-                        interpreter.SetVariable(main[4].Value, new { x = i, y = j, z = k });
-                        foreach (string statement in main[5].Value.Split(';', StringSplitOptions.TrimEntries))
-                            if (statement != "")
-                                interpreter.Eval(statement);
-                    }
+                        foreach (Lambda statement in statements)
+                            statement.Invoke(new { x = i, y = j, z = k });
 
             MemoryMarshal.AsBytes(values.AsSpan()).CopyTo(bytes);
         }
